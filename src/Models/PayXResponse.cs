@@ -102,6 +102,30 @@ namespace WelraRix.Eftpos.PayXCloudLink.Models.PayX
         public int StatusCode { get; set; }
         public string ResponseType { get; set; }
     }
+
+    public class Response
+    {
+        /// <summary>
+        /// One of eResponseStatus; 1 when the transaction is complete.
+        /// </summary>
+        public int Status { get; set; }
+        public Transaction Transaction { get; set; }
+    }
+
+    public class Transaction
+    {
+        public string ResponseText { get; set; }
+        /// <summary>
+        /// 1 when the transaction was approved.
+        /// </summary>
+        public int Success { get; set; }
+        public string lszCardLogo { get; set; }
+        public string lszSTAN { get; set; }
+        /// <summary>
+        /// The receipt as an HTML table of label and value cells.
+        /// </summary>
+        public string ReceiptData { get; set; }
+    }
     public class LastSeen
     {
         public int _seconds { get; set; }
