@@ -30,7 +30,7 @@ namespace WelraRix.Eftpos.Base
             buttons.Controls.AddRange(new Control[] { _Retry, _Close, _Reset });
             Controls.Add(_ExtraFeedback);
             Controls.Add(_Feedback);
-            Controls.Add(new Label { Dock = DockStyle.Top, Height = 30, Text = $"{action.ActionToDo} {action.AmountPayment + action.AmountCashout + action.AmountSurcharge:C}" });
+            Controls.Add(new Label { Dock = DockStyle.Top, Height = 30, Text = $"{action.ActionToDo} {action.AmountPayment + action.AmountCashout + action.AmountSurcharge:0.00}" });
             Controls.Add(buttons);
             ControlsEnabled = false;
             _Retry.Click += (sender, e) => Run();
