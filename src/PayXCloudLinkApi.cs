@@ -456,6 +456,7 @@ namespace WelraRix.Eftpos.PayXCloudLink
                         else
                         {
                             currResponse.IsTransactionSuccessful = false;
+                            currResponse.ErrorMsg = currResponse.TransactionResponse;
                         }
 
                         currResponse.CardName = outcome?.data?.Response?.Transaction?.lszCardLogo._Trim();
