@@ -306,9 +306,12 @@ namespace WelraRix.Eftpos.PayXCloudLink
                     break;
 
                 case EftposAction.eAction.getdetails:
+                    var requested = _EftposAction;
                     LoadLastCompletedTransaction();
                     if (_EftposAction == null)
                     {
+                        // None saved: the reprint fails on the caller's own action.
+                        _EftposAction = requested;
                         _EftposAction.EftposStatus = EftposAction.eStatus.unsuccessful;
                         _EftposAction.Message = $"The details for the last Eftpos receipt could not be found.";
                         _SimpleActionForm.DialogResult = DialogResult.OK;
