@@ -20,7 +20,7 @@ namespace Example
         /// </summary>
         public static Timer Start()
         {
-            var timer = new Timer { Interval = 200 };
+            var timer = new Timer { Interval = 50 };
             timer.Tick += (sender, e) => Watch();
             timer.Start();
             return timer;
