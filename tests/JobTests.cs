@@ -6,10 +6,12 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using Example;
+using Newtonsoft.Json;
 using PayXCloud;
 using WelraRix.Eftpos.Base;
 using WelraRix.Eftpos.PayXCloudLink;
 using WelraRix.Eftpos.PayXCloudLink.Models;
+using WelraRix.Eftpos.PayXCloudLink.Models.PayX;
 using Xunit;
 
 // Mono's WinForms serves one UI thread per process: the tests run one after another.
@@ -118,6 +120,8 @@ namespace Tests
             Assert.Matches($"^TxnRef:{action.IbisTxnRef}\\|TRAN \\d+$", action.ProviderTxnRef);
             Assert.Equal(1, Count(Receipts, "Result\tAPPROVED"));
             Assert.Contains("Total\t12.34", Receipts);
+            // A terminal state whose data holds no response yet is not complete.
+            Assert.False(JsonConvert.DeserializeObject<TerminalDataResponse>("{\"data\":{\"SessionId\":\"T1\"}}").IsComplete);
         }
 
         [Fact]

@@ -37,9 +37,8 @@ namespace WelraRix.Eftpos.PayXCloudLink.Models.PayX
                 {
                     return false;
                 }
-                // A missing data gives false, but if data is set and Response is null this line
-                // throws.
-                return data?.Response.Status == 1;
+                // A missing data or Response gives false.
+                return data?.Response?.Status == 1;
             }
 
         }
