@@ -601,11 +601,19 @@ namespace WelraRix.Eftpos.PayXCloudLink
                     StatusCode = response.StatusCode
                 };
 
-            var errorResponse = JsonConvert.DeserializeObject<ErrorResponse>(response.Content);
+            ErrorResponse errorResponse = null;
+            try
+            {
+                errorResponse = JsonConvert.DeserializeObject<ErrorResponse>(response.Content);
+            }
+            catch (JsonException)
+            {
+                //Not JSON, e.g. a plain not found page: the content itself is the error
+            }
 
 
             var msg =
-                $@"The response from PayX was not successful.{Environment.NewLine}Uri:{url}{Environment.NewLine}Error:{errorResponse.error}.StatusCode :{response.StatusCode}({response.StatusDescription})";
+                $@"The response from PayX was not successful.{Environment.NewLine}Uri:{url}{Environment.NewLine}Error:{errorResponse?.error ?? response.ErrorMessage ?? response.Content}.StatusCode :{response.StatusCode}({response.StatusDescription})";
             return CreateErrorResponse(new Exception(msg), response.StatusCode);
         }
 

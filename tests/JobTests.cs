@@ -147,6 +147,12 @@ namespace Tests
             var refused = Run(LoggedOn(settings), EftposAction.eAction.purchase, 5m);
             Assert.Equal(EftposAction.eStatus.unsuccessful, refused.EftposStatus);
             Assert.Contains("The x-api-key header is not valid.", Shown);
+
+            // No service answers: the transport's error is shown.
+            var unreachableUrl = $"http://127.0.0.1:{FreePort()}/";
+            var unreachable = Run(new PayXCloudLinkController(Settings(), unreachableUrl), EftposAction.eAction.purchase, 5m);
+            Assert.Equal(EftposAction.eStatus.unsuccessful, unreachable.EftposStatus);
+            Assert.Contains($"Uri:{unreachableUrl}payment", Shown);
         }
 
         [Fact]
