@@ -376,8 +376,8 @@ namespace WelraRix.Eftpos.PayXCloudLink
             decimal surchargeAmount = Math.Abs(_EftposAction.AmountSurcharge);
 
             // A zero total is logged and rejected before the status is set to pending or anything
-            // is sent.
-            if ((purchaseRefundAmount + cashoutAmount) == 0)
+            // is sent, except for a cancel, which may carry none.
+            if ((purchaseRefundAmount + cashoutAmount) == 0 && _EftposAction.ActionToDo != EftposAction.eAction.cancel)
             {
                 this.LogAdd(new Exception("A transaction cannot be performed for $0"));
                 return;

@@ -171,6 +171,9 @@ namespace Tests
 
             Assert.Equal(EftposAction.eStatus.successful, action.EftposStatus);
             Assert.Contains("Transaction\tPURCHASE", Receipts);
+
+            var noAmounts = Run(LoggedOn(Settings()), EftposAction.eAction.cancel);
+            Assert.Equal(EftposAction.eStatus.successful, noAmounts.EftposStatus);
         }
 
         [Fact]
