@@ -375,6 +375,7 @@ namespace WelraRix.Eftpos.PayXCloudLink
             Thread.Sleep(PollIntervalMs);
             while (continueWait)
             {
+                currResponse.IsRecovery = argument.IsRecovery;
                 TerminalDataResponse outcome;
                 if (useQueryTransactionFunction)
                 {
@@ -410,7 +411,6 @@ namespace WelraRix.Eftpos.PayXCloudLink
                 else
                 {
                     currResponse.IsTransactionComplete = outcome.IsComplete;
-                    currResponse.IsRecovery = argument.IsRecovery;
                     OnLog(JsonConvert.SerializeObject(outcome));
                     if (outcome.IsComplete)
                     {

@@ -27,6 +27,11 @@ namespace WelraRix.Eftpos.PayXCloudLink
         /// </summary>
         private string LastPurchaseRefundFeedback { get; set; }
         private BackgroundWorker BackgroundWorker { get; set; } = new BackgroundWorker();
+        /// <summary>
+        /// The purchase or refund poll last started on the worker. A reset while it still runs turns
+        /// it into the recovery's poll.
+        /// </summary>
+        private CheckStatusArgs PurchaseRefundPoll { get; set; }
 
         public PayXCloudLinkController(EftposControllerBase.SettingsObj settings, string baseUrl) : base(settings)
         {
@@ -98,20 +103,20 @@ namespace WelraRix.Eftpos.PayXCloudLink
                     case EftposAction.eStatus.successful:
                         _EftposAction.Message = LastPurchaseRefundFeedback;
                         // BeginInvoke puts the update on the form's UI thread.
-                        _RecoverTransactionForm.BeginInvoke(new BasicDelegate(UpdateRecoverTransactionForm));
+                        _RecoverTransactionForm?.BeginInvoke(new BasicDelegate(UpdateRecoverTransactionForm));
                         //RecoverTransactionForm already handles finishing.
                         return;
                     case EftposAction.eStatus.pending:
-                        _RecoverTransactionForm.BeginInvoke(new BasicDelegate(UpdateRecoverTransactionForm));
+                        _RecoverTransactionForm?.BeginInvoke(new BasicDelegate(UpdateRecoverTransactionForm));
                         return;
                     case EftposAction.eStatus.unsuccessful:
                         _EftposAction.Message = LastPurchaseRefundFeedback;
-                        _RecoverTransactionForm.BeginInvoke(new BasicDelegate(UpdateRecoverTransactionForm));
+                        _RecoverTransactionForm?.BeginInvoke(new BasicDelegate(UpdateRecoverTransactionForm));
                         return;
                     default:
                         var message = string.Format("There were problems communicating with the EFTPOS hardware{0}See the Ibis eftpos log '{1}' for more details.{0}Check all your EFTPOS connections and try again.", Environment.NewLine, LogFileName);
                         _EftposAction.Message = message;
-                        _RecoverTransactionForm.BeginInvoke(new BasicDelegate(UpdateRecoverTransactionForm));
+                        _RecoverTransactionForm?.BeginInvoke(new BasicDelegate(UpdateRecoverTransactionForm));
                         return;
                 }
             }
@@ -428,6 +433,7 @@ namespace WelraRix.Eftpos.PayXCloudLink
             // Saved again before the poll so the reference is on disk while waiting. UseTimeout is
             // false, so the poll waits for a final status.
             SaveTransaction();
+            PurchaseRefundPoll = nb;
             BackgroundWorker.RunWorkerAsync(nb);
         }
 
@@ -509,7 +515,7 @@ namespace WelraRix.Eftpos.PayXCloudLink
         }
         private void UpdateRecoverTransactionForm()
         {
-            _RecoverTransactionForm.UpdateDisplay(_EftposAction);
+            _RecoverTransactionForm?.UpdateDisplay(_EftposAction);
         }
         private void UpdatePurchaseRefundForm()
         {
@@ -609,6 +615,13 @@ namespace WelraRix.Eftpos.PayXCloudLink
                 IsRecovery = true
             };
             SaveTransaction();
+            if (BackgroundWorker.IsBusy)
+            {
+                // Reset while the untimed purchase or refund poll still runs on the worker: that
+                // poll goes on as this recovery's, with the time-out.
+                PurchaseRefundPoll.IsRecovery = PurchaseRefundPoll.UseTimeout = true;
+                return;
+            }
             BackgroundWorker.RunWorkerAsync(nb);
 
 

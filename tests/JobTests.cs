@@ -227,8 +227,35 @@ namespace Tests
         {
             Run(LoggedOn(Settings()), EftposAction.eAction.purchase, 11m);
 
-            LoggedOn(Settings()).RecoverTransaction();
+            var settings = Settings();
+            settings.MaxWaitPollSeconds = 1;
+            new PayXCloudLinkController(settings, $"http://127.0.0.1:{FreePort()}/").RecoverTransaction();
+            Assert.Contains("The outcome of the transaction is still unknown.", Shown);
 
+            LoggedOn(Settings()).RecoverTransaction();
+            Assert.Contains("The transaction was successful.", Shown);
+        }
+
+        [Fact]
+        public void Recovery_AfterResetWhileThePurchasePollRuns()
+        {
+            var settings = Settings();
+            settings.PollIntervalMs = 500;
+            var controller = LoggedOn(settings);
+            // The person presses Reset once the payment has been sent and the terminal is working.
+            var reset = new System.Windows.Forms.Timer { Interval = 100 };
+            reset.Tick += (sender, e) =>
+            {
+                if (File.ReadAllText(controller.LogFileName).Contains("Executing Request:payment"))
+                {
+                    reset.Dispose();
+                    controller.CancelPurchaseRefund();
+                }
+            };
+            reset.Start();
+            var action = Run(controller, EftposAction.eAction.purchase, 12m);
+
+            Assert.Equal(EftposAction.eStatus.successful, action.EftposStatus);
             Assert.Contains("The transaction was successful.", Shown);
         }
 
