@@ -637,10 +637,12 @@ namespace WelraRix.Eftpos.PayXCloudLink
                 aes.IV = vectorAsBytes;
                 aes.Mode = CipherMode.CBC;
                 aes.Padding = PaddingMode.PKCS7;
-                var encryptor = aes.CreateEncryptor(aes.Key, aes.IV);
-                var apiKey = Encoding.UTF8.GetBytes(ApiKey);
-                var result = encryptor.TransformFinalBlock(apiKey, 0, apiKey.Length);
-                EncryptedApiKey = Convert.ToBase64String(result);
+                using (var encryptor = aes.CreateEncryptor(aes.Key, aes.IV))
+                {
+                    var apiKey = Encoding.UTF8.GetBytes(ApiKey);
+                    var result = encryptor.TransformFinalBlock(apiKey, 0, apiKey.Length);
+                    EncryptedApiKey = Convert.ToBase64String(result);
+                }
             }
         }
 
