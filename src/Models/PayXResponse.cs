@@ -32,13 +32,8 @@ namespace WelraRix.Eftpos.PayXCloudLink.Models.PayX
         {
             get
             {
-                // This is never null inside an instance member, so this check always passes.
-                if (this == null)
-                {
-                    return false;
-                }
                 // A missing data or Response gives false.
-                return data?.Response?.Status == 1;
+                return data?.Response?.Status == (int)eResponseStatus.TransactionCompleted;
             }
 
         }
