@@ -210,9 +210,9 @@ namespace WelraRix.Eftpos.PayXCloudLink
             switch (_EftposAction.ActionToDo)
             {
                 case EftposAction.eAction.logon:
-                    using (SimpleActionForm idf = _SimpleActionForm = new SimpleActionForm(this, _EftposAction))
+                    using (SimpleActionForm saf = _SimpleActionForm = new SimpleActionForm(this, _EftposAction))
                     {
-                        idf.ShowDialog();
+                        saf.ShowDialog();
                     }
                     if (_EftposAction.EftposStatus != EftposAction.eStatus.successful)
                     {
@@ -236,9 +236,9 @@ namespace WelraRix.Eftpos.PayXCloudLink
                     HasLoggedOn = true;
                     break;
                 case EftposAction.eAction.getdetails:
-                    using (SimpleActionForm idf = _SimpleActionForm = new SimpleActionForm(this, _EftposAction))
+                    using (SimpleActionForm saf = _SimpleActionForm = new SimpleActionForm(this, _EftposAction))
                     {
-                        idf.ShowDialog();
+                        saf.ShowDialog();
                     }
                     if (_EftposAction.EftposStatus != EftposAction.eStatus.successful)
                     {
@@ -325,13 +325,13 @@ namespace WelraRix.Eftpos.PayXCloudLink
 
                     // Reprint: queries the stored transaction reference again and prints whatever
                     // receipt comes back.
-                    var nb = new CheckStatusArgs
+                    var checkStatusArgs = new CheckStatusArgs
                     {
                         IbisTxnRef = _EftposAction.IbisTxnRef,
                         IsRecovery = false
                     };
                     // Runs on the calling thread, not on the worker.
-                    var response = this.PayXCloudLinkApi.WaitForStatusComplete(nb);
+                    var response = this.PayXCloudLinkApi.WaitForStatusComplete(checkStatusArgs);
 
                     if (string.IsNullOrWhiteSpace(response.ReceiptText))
                     {
@@ -424,7 +424,7 @@ namespace WelraRix.Eftpos.PayXCloudLink
                 return;
             }
 
-            var nb = new CheckStatusArgs
+            var checkStatusArgs = new CheckStatusArgs
             {
                 IbisTxnRef = _EftposAction.IbisTxnRef,
                 IbisSaleId = _EftposAction.SaleID,
@@ -433,8 +433,8 @@ namespace WelraRix.Eftpos.PayXCloudLink
             // Saved again before the poll so the reference is on disk while waiting. UseTimeout is
             // false, so the poll waits for a final status.
             SaveTransaction();
-            PurchaseRefundPoll = nb;
-            BackgroundWorker.RunWorkerAsync(nb);
+            PurchaseRefundPoll = checkStatusArgs;
+            BackgroundWorker.RunWorkerAsync(checkStatusArgs);
         }
 
         /// <summary>
@@ -607,7 +607,7 @@ namespace WelraRix.Eftpos.PayXCloudLink
             }
 
 
-            var nb = new CheckStatusArgs
+            var checkStatusArgs = new CheckStatusArgs
             {
                 IbisTxnRef = _EftposAction.IbisTxnRef,
                 IbisSaleId = _EftposAction.SaleID,
@@ -622,7 +622,7 @@ namespace WelraRix.Eftpos.PayXCloudLink
                 PurchaseRefundPoll.IsRecovery = PurchaseRefundPoll.UseTimeout = true;
                 return;
             }
-            BackgroundWorker.RunWorkerAsync(nb);
+            BackgroundWorker.RunWorkerAsync(checkStatusArgs);
 
 
         }
