@@ -149,7 +149,7 @@ namespace WelraRix.Eftpos.PayXCloudLink
         }
 
         /// <summary>
-        //  Worker Thread
+        ///  Worker Thread
         /// </summary>
         private void BackgroundWorker_DoWork(object sender, DoWorkEventArgs e)
         {
@@ -164,7 +164,7 @@ namespace WelraRix.Eftpos.PayXCloudLink
         /// Status text goes to the recovery form or the purchase/refund form according to
         /// IsRecovery. If the form it belongs to is null, the text is dropped.
         /// </summary>
-        private void PayXCloudLinkApi_StatusUpdateEvent(object sender, PayXCloudLinkController.TextEventArgs e)
+        private void PayXCloudLinkApi_StatusUpdateEvent(object sender, TextEventArgs e)
         {
             if (!e.IsRecovery && _PurchaseRefundForm != null)
             {
@@ -242,7 +242,7 @@ namespace WelraRix.Eftpos.PayXCloudLink
                     }
                     if (_EftposAction.EftposStatus != EftposAction.eStatus.successful)
                     {
-                        System.Windows.Forms.MessageBox.Show($"The EFTPOS Action could not be completed because of the following errors:{Environment.NewLine}{Environment.NewLine}{this.LastMessage}", "EFTPOS error", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
+                        MessageBox.Show($"The EFTPOS Action could not be completed because of the following errors:{Environment.NewLine}{Environment.NewLine}{this.LastMessage}", "EFTPOS error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     }
                 
                     break;
@@ -451,10 +451,9 @@ namespace WelraRix.Eftpos.PayXCloudLink
                 Environment.Exit(0);
             }
 
-            bool printSuccessful = false;
             // Printing happens before the outcome is checked, so a receipt comes out even for a
             // declined or incomplete transaction. If printing fails, the duplicate is skipped.
-            printSuccessful=PrintReceiptNow(response.ReceiptText, response.PrintOnTerminal, out string err);
+            bool printSuccessful = PrintReceiptNow(response.ReceiptText, response.PrintOnTerminal, out string err);
             if (printSuccessful && Settings.PrintDuplicateEftposReceipt)
             {
                 printSuccessful = PrintReceiptNow(response.ReceiptText, response.PrintOnTerminal, out err);
@@ -597,12 +596,10 @@ namespace WelraRix.Eftpos.PayXCloudLink
             if (string.IsNullOrWhiteSpace(_EftposAction.IbisTxnRef))
             {
                 _EftposAction.EftposStatus = EftposAction.eStatus.unsuccessful;
-                string msg3 = "The Eftpos transaction reference could not be retrieved, so the outcome could not be determined.";
-
                 // Requires the recovery form to exist already. It is the form that calls this
                 // method.
                 _RecoverTransactionForm.BeginInvoke(new BasicDelegate(UpdateRecoverTransactionForm));
-                _RecoverTransactionForm.SetFeedbackText(msg3);
+                _RecoverTransactionForm.SetFeedbackText("The Eftpos transaction reference could not be retrieved, so the outcome could not be determined.");
                 return;
             }
 
