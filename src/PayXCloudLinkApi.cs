@@ -29,7 +29,7 @@ namespace WelraRix.Eftpos.PayXCloudLink
 
         public enum eDuplicateReceiptText
         {
-            NoDuplicateText = 0x0,
+            NoDuplicateText = 0,
             DuplicateReceiptText
         }
 
@@ -507,14 +507,14 @@ namespace WelraRix.Eftpos.PayXCloudLink
                     if (argument.UseTimeout)
                     {
                         //Update screen to show time ticking away
-                        var num = MaxWaitPollSeconds - (int) stopWatch.Elapsed.TotalSeconds;
-                        if (num < 0)
+                        var secondsLeft = MaxWaitPollSeconds - (int) stopWatch.Elapsed.TotalSeconds;
+                        if (secondsLeft < 0)
                         {
-                            num = 0;
-                            if (useQueryTransactionFunction) num = MaxWaitPollSeconds;
+                            secondsLeft = 0;
+                            if (useQueryTransactionFunction) secondsLeft = MaxWaitPollSeconds;
                         }
 
-                        var statusMsg = $@"Transaction outcome check will stop in {num} seconds.";
+                        var statusMsg = $@"Transaction outcome check will stop in {secondsLeft} seconds.";
                         ShowStatus(currResponse, statusMsg);
                     }
                     else
